@@ -1,0 +1,221 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using GALREVAN.Framework.Cache;
+using GALREVAN.Framework.Common;
+using GALREVAN.Framework.Common.Extensions;
+using GALREVAN.Framework.DB.Extensions;
+using GALREVAN.Mussurana.Entities;
+using GALREVAN.Mussurana.Models;
+using GALREVAN.Musurana.DB;
+
+namespace GALREVAN.Mussurana.Business
+{
+    public class DeviceTemplateRepository : IDeviceTemplateRepository
+    {
+        private const string CachePrefix = "DeviceTemplate-";
+        private readonly MussuranaPostgresDbContext _dbContext;
+        private readonly DateTimeConverter _dateTimeConverter;
+        private readonly ICacheService _cacheService;
+
+        public DeviceTemplateRepository(
+            MussuranaPostgresDbContext dbContext,
+            ICacheService cacheService,
+            IConfiguration configuration)
+        {
+            _dbContext = dbContext;
+            _cacheService = cacheService;
+            var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(configuration["TimeZoneId"]);
+            _dateTimeConverter = new DateTimeConverter(timeZoneInfo);
+        }
+        
+        public virtual async Task<DeviceTemplate> FindAsync(Guid id)
+        {
+            var key = BuildCacheKey(id);
+            return await _cacheService.GetOrCreate(key, async () =>
+            {
+                return await _dbContext.DeviceTemplates
+                    .AsNoTracking()
+                    .FirstOrDefaultAsync(x => x.Id == id && !x.IsDeleted);
+            });
+        }
+
+        public virtual async Task<Pagination<DeviceTemplate>> GetPageAsync(Guid applicationId, DeviceTemplateQueryModel queryModel)
+        {
+            queryModel.PageSize ??= 20;
+            queryModel.CurrentPage ??= 1;
+
+            var query = BuildQuery(applicationId, queryModel);
+            var assetSort = string.Empty;
+            if (string.IsNullOrWhiteSpace(queryModel.Sort) || queryModel.Sort.Equals("-LastModifiedOnDate"))
+                query = query.OrderByDescending(x => x.LastModifiedOnDate);
+            else
+                assetSort = queryModel.Sort;
+
+            return await query.GetPagedAsync(queryModel.CurrentPage.Value, queryModel.PageSize.Value, assetSort);
+        }
+
+        public virtual async Task<DeviceTemplate> SaveAsync(Guid applicationId, DeviceTemplate entity, Guid actorId)
+        {
+            if (entity.Id == Guid.Empty)
+                entity.Id = Guid.NewGuid();
+            
+            var prevSpace = await FindAsync(entity.Id);
+
+            if (prevSpace == null)
+            {
+
+                entity.ApplicationId = applicationId;
+                entity.CreatedOnDate = _dateTimeConverter.ConvertNowToUtc();
+                entity.LastModifiedOnDate = _dateTimeConverter.ConvertNowToUtc();
+                entity.CreatedByUserId = actorId;
+                entity.LastModifiedByUserId = actorId;
+                
+                await _dbContext.DeviceTemplates.AddAsync(entity);
+            }
+            else
+            {
+                prevSpace.Code = entity.Code;
+                prevSpace.Name = entity.Name;
+                prevSpace.ImageUrl = entity.ImageUrl;
+                prevSpace.Model = entity.Model;
+                prevSpace.Manufacturer = entity.Manufacturer;
+                prevSpace.YearOfManufacture = entity.YearOfManufacture;
+                prevSpace.OperationUnit = entity.OperationUnit;
+                prevSpace.ThresholdConfigObjs = entity.ThresholdConfigObjs;
+                prevSpace.Description = entity.Description;
+                prevSpace.Order = entity.Order;
+                prevSpace.IsActive = entity.IsActive;
+                prevSpace.TechnicalSpecifications = entity.TechnicalSpecifications;
+                prevSpace.LastModifiedOnDate = _dateTimeConverter.ConvertNowToUtc();
+                prevSpace.LastModifiedByUserId = actorId;
+                
+                _dbContext.DeviceTemplates.Update(prevSpace);
+            }
+
+            await _dbContext.SaveChangesAsync();
+            InvalidCache(entity.Id);
+            return entity;
+        }
+        
+        public virtual async Task<DeviceTemplate> DeleteAsync(Guid applicationId, Guid id)
+        {
+            var exist = await _dbContext.DeviceTemplates.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id && !x.IsDeleted);
+            if (exist == null)
+            {
+                throw new ArgumentException("DeviceTemplateNotFound");
+            }
+
+            exist.IsDeleted = true;
+            _dbContext.DeviceTemplates.Update(exist);
+            await _dbContext.SaveChangesAsync();
+            
+            InvalidCache(id);
+            
+            return exist;
+        }
+
+        public virtual async Task<IEnumerable<DeviceTemplate>> DeleteManyAsync(Guid applicationId,
+            IEnumerable<Guid> ids)
+        {
+            var exists = await _dbContext.DeviceTemplates
+                .Where(x => x.ApplicationId == applicationId && ids.Contains(x.Id) && !x.IsDeleted)
+                .ToListAsync();
+            if (exists == null)
+            {
+                throw new ArgumentException("DeviceTemplateNotFound");
+            }
+
+            foreach (var entity in exists)
+            {
+                entity.IsDeleted = true;
+                InvalidCache(entity.Id);
+            }
+
+            _dbContext.DeviceTemplates.UpdateRange(exists);
+            await _dbContext.SaveChangesAsync();
+            
+            return exists;
+        }
+
+        #region Private methods
+
+        private IQueryable<DeviceTemplate> BuildQuery(Guid applicationId, DeviceTemplateQueryModel queryModel)
+        {
+            var query = _dbContext.DeviceTemplates.AsNoTracking().Where(x => !x.IsDeleted);
+            if (queryModel.Ids != null && queryModel.Ids.Any())
+            {
+                query = query.Where(w => queryModel.Ids.Contains(w.Id));
+            }
+            if (queryModel.AppIds != null && queryModel.AppIds.Any())
+            {
+                query = query.Where(w => queryModel.AppIds.Contains(w.ApplicationId));
+            }
+            else
+            {
+                query = query.Where(x => x.ApplicationId == applicationId);
+            }
+            if (!string.IsNullOrEmpty(queryModel.Code))
+            {
+                query = query.Where(w => w.Code.ToLower().Contains(queryModel.Code.ToLower()));
+            }
+            if (queryModel.Id != null)
+            {
+                query = query.Where(w => w.Id == queryModel.Id);
+            }
+            if (queryModel.IsActive != null)
+            {
+                query = query.Where(w => w.IsActive == queryModel.IsActive);
+            }
+            if (queryModel.ListTextSearch != null && queryModel.ListTextSearch.Any())
+            {
+                Expression<Func<DeviceTemplate, bool>> predicate = PredicateBuilder.False<DeviceTemplate>();
+
+                foreach (var textSearch in queryModel.ListTextSearch)
+                {
+                    predicate = predicate.Or(x => x.Name.Contains(textSearch.ToLower()) ||
+                                                  x.Description.Contains(textSearch.ToLower()) ||
+                                                  x.Code.Contains(textSearch.ToLower()) ||
+                                                  x.Model.Contains(textSearch.ToLower()) ||
+                                                  x.Manufacturer.Contains(textSearch.ToLower()) ||
+                                                  x.OperationUnit.Contains(textSearch.ToLower()) ||
+                                                  x.TechnicalSpecifications.Contains(textSearch.ToLower()));
+                }
+
+                query = query.Where(predicate);
+            }
+
+            if (!string.IsNullOrEmpty(queryModel.FullTextSearch))
+            {
+                var search = queryModel.FullTextSearch;
+                query = query.Where(x => x.Name.Contains(search.ToLower()) ||
+                                         x.Description.Contains(search.ToLower()) ||
+                                         x.Code.Contains(search.ToLower()) ||
+                                         x.Model.Contains(search.ToLower()) ||
+                                         x.Manufacturer.Contains(search.ToLower()) ||
+                                         x.OperationUnit.Contains(search.ToLower()) ||
+                                         x.TechnicalSpecifications.Contains(search.ToLower())
+                );
+            }
+
+            return query;
+        }
+
+        private void InvalidCache(Guid id)
+        {
+            var key = BuildCacheKey(id);
+            _cacheService.Remove(key);
+        }
+
+        private string BuildCacheKey(Guid id)
+        {
+            return CachePrefix + id.ToString();
+        }
+
+        #endregion
+    }
+}
