@@ -260,10 +260,10 @@ namespace GALREVAN.Mussurana.Business
                 Expression<Func<Device, bool>> predicate = PredicateBuilder.False<Device>();
                 foreach (var searchTerm in queryModel.ListTextSearch)
                 {
-                    predicate = predicate.Or(x => x.Name.Contains(searchTerm.ToLower())
-                                                || x.Description.Contains(searchTerm.ToLower())
-                                                || x.Code.Contains(searchTerm.ToLower())
-                                                || x.Serial.Contains(searchTerm.ToLower())
+                    predicate = predicate.Or(x => x.Name.ToLower().Contains(searchTerm.ToLower())
+                                                || x.Description.ToLower().Contains(searchTerm.ToLower())
+                                                || x.Code.ToLower().Contains(searchTerm.ToLower())
+                                                || x.Serial.ToLower().Contains(searchTerm.ToLower())
                                             );
                 }
                 query = query.Where(predicate);
@@ -272,10 +272,10 @@ namespace GALREVAN.Mussurana.Business
             if (!string.IsNullOrEmpty(queryModel.FullTextSearch))
             {
                 var searchTerm = queryModel.FullTextSearch;
-                query = query.Where(x => x.Name.Contains(searchTerm.ToLower())
-                                                || x.Description.Contains(searchTerm.ToLower())
-                                                || x.Code.Contains(searchTerm.ToLower())
-                                                || x.Serial.Contains(searchTerm.ToLower()));
+                query = query.Where(x => x.Name.ToLower().Contains(searchTerm.ToLower())
+                                                || x.Description.ToLower().Contains(searchTerm.ToLower())
+                                                || x.Code.ToLower().Contains(searchTerm.ToLower())
+                                                || x.Serial.ToLower().Contains(searchTerm.ToLower()));
             }
 
             return query;

@@ -177,13 +177,13 @@ namespace GALREVAN.Mussurana.Business
 
                 foreach (var textSearch in queryModel.ListTextSearch)
                 {
-                    predicate = predicate.Or(x => x.Name.Contains(textSearch.ToLower()) ||
-                                                  x.Description.Contains(textSearch.ToLower()) ||
-                                                  x.Code.Contains(textSearch.ToLower()) ||
-                                                  x.Model.Contains(textSearch.ToLower()) ||
-                                                  x.Manufacturer.Contains(textSearch.ToLower()) ||
-                                                  x.OperationUnit.Contains(textSearch.ToLower()) ||
-                                                  x.TechnicalSpecifications.Contains(textSearch.ToLower()));
+                    predicate = predicate.Or(x => x.Name.ToLower().Contains(textSearch.ToLower()) ||
+                                                  x.Description.ToLower().Contains(textSearch.ToLower()) ||
+                                                  x.Code.ToLower().Contains(textSearch.ToLower()) ||
+                                                  x.Model.ToLower().Contains(textSearch.ToLower()) ||
+                                                  x.Manufacturer.ToLower().Contains(textSearch.ToLower()) ||
+                                                  x.OperationUnit.ToLower().Contains(textSearch.ToLower()) ||
+                                                  x.TechnicalSpecifications.ToLower().Contains(textSearch.ToLower()));
                 }
 
                 query = query.Where(predicate);
@@ -192,13 +192,13 @@ namespace GALREVAN.Mussurana.Business
             if (!string.IsNullOrEmpty(queryModel.FullTextSearch))
             {
                 var search = queryModel.FullTextSearch;
-                query = query.Where(x => x.Name.Contains(search.ToLower()) ||
-                                         x.Description.Contains(search.ToLower()) ||
-                                         x.Code.Contains(search.ToLower()) ||
-                                         x.Model.Contains(search.ToLower()) ||
-                                         x.Manufacturer.Contains(search.ToLower()) ||
-                                         x.OperationUnit.Contains(search.ToLower()) ||
-                                         x.TechnicalSpecifications.Contains(search.ToLower())
+                query = query.Where(x => x.Name.ToLower().Contains(search.ToLower()) ||
+                                         x.Description.ToLower().Contains(search.ToLower()) ||
+                                         x.Code.ToLower().Contains(search.ToLower()) ||
+                                         x.Model.ToLower().Contains(search.ToLower()) ||
+                                         x.Manufacturer.ToLower().Contains(search.ToLower()) ||
+                                         x.OperationUnit.ToLower().Contains(search.ToLower()) ||
+                                         x.TechnicalSpecifications.ToLower().Contains(search.ToLower())
                 );
             }
 

@@ -246,9 +246,9 @@ namespace GALREVAN.Mussurana.Business
                 foreach (var item in queryModel.ListTextSearch)
                 {
                     predWhere = predWhere.Or(x =>
-                        x.Name.Contains(item.ToLower())
-                        || x.Description.Contains(item.ToLower())
-                        || x.Code.Contains(item.ToLower())
+                        x.Name.ToLower().Contains(item.ToLower())
+                        || x.Description.ToLower().Contains(item.ToLower())
+                        || x.Code.ToLower().Contains(item.ToLower())
                     );
                 }
                 query = query.Where(predWhere);
@@ -258,9 +258,9 @@ namespace GALREVAN.Mussurana.Business
             {
                 var freeTextSearch = queryModel.FullTextSearch;
                 query = query.Where(x =>
-                    x.Name.Contains(freeTextSearch.ToLower())
-                    || x.Description.Contains(freeTextSearch.ToLower())
-                    || x.Code.Contains(freeTextSearch.ToLower())
+                    x.Name.ToLower().Contains(freeTextSearch.ToLower())
+                    || x.Description.ToLower().Contains(freeTextSearch.ToLower())
+                    || x.Code.ToLower().Contains(freeTextSearch.ToLower())
                 );
             }
 

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using GALREVAN.Framework.ApiUtils.Responses;
 using GALREVAN.Framework.BackgroundProcesses.ImportExport;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Infrastructure;
-using GALREVAN.Framework.Common.Configs;
 using GALREVAN.Mussurana.Business.Statistics;
 using GALREVAN.Mussurana.DB.Configs;
 using Syncfusion.Licensing;

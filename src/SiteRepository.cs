@@ -198,22 +198,22 @@ namespace GALREVAN.Mussurana.Business
                 var predicate = PredicateBuilder.False<Site>();
                 foreach (string text in queryModel.ListTextSearch)
                 {
-                    predicate = predicate.Or(x => x.Name.Contains(text.ToLower())
-                        || x.Description.Contains(text.ToLower())
-                        || x.Code.Contains(text.ToLower())
-                        || x.Symbol.Contains(text.ToLower())
-                        || x.Address.Contains(text.ToLower()));
+                    predicate = predicate.Or(x => x.Name.ToLower().Contains(text.ToLower())
+                        || x.Description.ToLower().Contains(text.ToLower())
+                        || x.Code.ToLower().Contains(text.ToLower())
+                        || x.Symbol.ToLower().Contains(text.ToLower())
+                        || x.Address.ToLower().Contains(text.ToLower()));
                 }
                 query = query.Where(predicate);
             }
             if (!string.IsNullOrEmpty(queryModel.FullTextSearch))
             {
                 var serachText = queryModel.FullTextSearch;
-                query = query.Where(x => x.Name.Contains(serachText.ToLower())
-                    || x.Description.Contains(serachText.ToLower())
-                    || x.Code.Contains(serachText.ToLower())
-                    || x.Symbol.Contains(serachText.ToLower())
-                    || x.Address.Contains(serachText.ToLower()));
+                query = query.Where(x => x.Name.ToLower().Contains(serachText.ToLower())
+                    || x.Description.ToLower().Contains(serachText.ToLower())
+                    || x.Code.ToLower().Contains(serachText.ToLower())
+                    || x.Symbol.ToLower().Contains(serachText.ToLower())
+                    || x.Address.ToLower().Contains(serachText.ToLower()));
             }
             return query;
         }

@@ -1,18 +1,14 @@
 using Microsoft.Extensions.Configuration;
-using GALREVAN.Mussurana.DB.Abstract;
 using GALREVAN.Mussurana.Entities;
 using GALREVAN.Mussurana.Models;
 using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Common.Utils;
 using GALREVAN.Musurana.Models.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Portable = Syncfusion.XlsIO.Portable;
 using GALREVAN.Framework.Business;
-using GALREVAN.Framework.BackgroundProcesses.ImportExport.Abstract;
 
 namespace GALREVAN.Mussurana.Business
 {
