@@ -1,4 +1,3 @@
-using System.Linq.Expressions;
 using System.Text.Json;
 using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.Mussurana.Entities;
@@ -41,12 +40,19 @@ namespace GALREVAN.Musurana.DB
 
         private static void AsJson<T>(PropertyBuilder<T> property)
         {
-            Expression<Func<T, string>> toJson = v => JsonSerializer.Serialize(v, (JsonSerializerOptions?)null);
-            Expression<Func<string, T>> fromJson = v => JsonSerializer.Deserialize<T>(v, (JsonSerializerOptions?)null)!;
-            property.HasColumnType("jsonb").HasConversion(new ValueConverter<T, string>(toJson, fromJson), new ValueComparer<T>(
-                (a, b) => JsonSerializer.Serialize(a, (JsonSerializerOptions?)null) == JsonSerializer.Serialize(b, (JsonSerializerOptions?)null),
-                v => JsonSerializer.Serialize(v, (JsonSerializerOptions?)null).GetHashCode(),
-                v => JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(v, (JsonSerializerOptions?)null), (JsonSerializerOptions?)null)!));
+            property.HasColumnType("jsonb").HasConversion(
+                new ValueConverter<T, string>(v => ToJson(v), v => FromJson<T>(v)),
+                new ValueComparer<T>((a, b) => ToJson(a) == ToJson(b), v => ToJson(v).GetHashCode(), v => FromJson<T>(ToJson(v))));
+        }
+
+        private static string ToJson<T>(T value)
+        {
+            return JsonSerializer.Serialize(value);
+        }
+
+        private static T FromJson<T>(string json)
+        {
+            return JsonSerializer.Deserialize<T>(json)!;
         }
 
         private class UtcDateTimeConverter : ValueConverter<DateTime, DateTime>
