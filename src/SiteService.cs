@@ -82,6 +82,10 @@ namespace GALREVAN.Mussurana.Business
                 // Devices without threshold configs contribute no ids instead of failing; the same
                 // parameter id may appear several times.
                 List<Guid> ids = dbDevices?.SelectMany(x => x.ThresholdConfigObjs?.Select(param => param.ParameterId) ?? Enumerable.Empty<Guid>())?.ToList();
+                if (!ids.Any())
+                {
+                    return result;
+                }
 
                 // Lấy danh sách parameter của các thiết bị
                 var parameters = await _deviceParameterRepository.GetAllAsync(applicationId, new DeviceParameterQueryModel

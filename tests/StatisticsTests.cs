@@ -32,6 +32,9 @@ namespace GALREVAN.Mussurana.Business.Tests
                 parameters.Select(x => (x.ParameterName, x.ParameterSymbol, x.ParameterUnit, x.ParameterIconSrc)).OrderBy(x => x.ParameterName));
             Assert.Contains(parameters, x => x.ParameterId == temperature.Id.ToString());
             Assert.Empty(await Sites(s => s.GetAllParameterAsync(App, new DeviceQueryModel { SiteId = Guid.NewGuid() })));
+            var bareSite = await NewSite("PS-2");
+            await NewDevice("PD-4", bareSite.Id);
+            Assert.Empty(await Sites(s => s.GetAllParameterAsync(App, new DeviceQueryModel { SiteId = bareSite.Id })));
         }
 
         [Fact]
