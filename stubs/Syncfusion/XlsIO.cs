@@ -26,7 +26,7 @@ namespace Syncfusion.XlsIO
         IRange this[int row, int column] { get; }
         IRange this[string name] { get; }
         string Text { get; set; }
-        IStyle CellStyle { get; set; }
+        IStyle CellStyle { set; }
         IRange[] Rows { get; }
         bool IsBlank { get; }
     }
@@ -130,7 +130,6 @@ namespace Syncfusion.XlsIO
 
             public IStyle CellStyle
             {
-                get => new Style { Alignment = ToAlignment(_range.FirstCell().Style.Alignment.Horizontal) };
                 set => _range.Style.Alignment.Horizontal = ToHorizontal(value.Alignment);
             }
 
@@ -145,16 +144,6 @@ namespace Syncfusion.XlsIO
                     CellAlignment.Center => XLAlignmentHorizontalValues.Center,
                     CellAlignment.Right => XLAlignmentHorizontalValues.Right,
                     _ => XLAlignmentHorizontalValues.Left
-                };
-            }
-
-            private static CellAlignment ToAlignment(XLAlignmentHorizontalValues horizontal)
-            {
-                return horizontal switch
-                {
-                    XLAlignmentHorizontalValues.Center => CellAlignment.Center,
-                    XLAlignmentHorizontalValues.Right => CellAlignment.Right,
-                    _ => CellAlignment.Left
                 };
             }
         }

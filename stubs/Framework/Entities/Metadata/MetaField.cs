@@ -1,7 +1,5 @@
 // Stand-in for GALREVAN.Framework (the maker's framework, not served by any registry):
 // one named metadata value of a record, and its lookup by name.
-using GALREVAN.Framework.Entities.Metadata;
-
 namespace GALREVAN.Framework.Entities.Metadata
 {
     public class MetaField
