@@ -32,7 +32,7 @@ namespace GALREVAN.Mussurana.Business
         }
         public virtual async Task<DeviceParameter> FindAsync(Guid applicationId, Guid id)
         {
-            var key = BuildCacheKey(id);
+            var key = BuildCacheKey(applicationId, id);
             return await _cacheService.GetOrCreate(key, async () =>
             {
                 var result = await _dbContext.DeviceParameters.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id);
@@ -94,8 +94,8 @@ namespace GALREVAN.Mussurana.Business
                 _dbContext.DeviceParameters.Update(exist);
             }
             await _dbContext.SaveChangesAsync();
-            InvalidCache(entity.Id);
-            return entity;
+            InvalidCache(applicationId, entity.Id);
+            return exist ?? entity;
         }
 
         public virtual async Task<DeviceParameter> DeleteAsync(Guid applicationId, Guid id)
@@ -107,7 +107,7 @@ namespace GALREVAN.Mussurana.Business
             }
             _dbContext.DeviceParameters.Remove(exist);
             await _dbContext.SaveChangesAsync();
-            InvalidCache(id);
+            InvalidCache(applicationId, id);
             return exist;
         }
         public virtual async Task<IEnumerable<Guid>> DeleteManyAsync(Guid applicationId, IEnumerable<Guid> ids)
@@ -121,19 +121,19 @@ namespace GALREVAN.Mussurana.Business
             await _dbContext.SaveChangesAsync();
             foreach (var item in exists)
             {
-                InvalidCache(item.Id);
+                InvalidCache(applicationId, item.Id);
             }
             return exists.Select(x => x.Id);
         }
 
-        private void InvalidCache(Guid id)
+        private void InvalidCache(Guid applicationId, Guid id)
         {
-            var key = BuildCacheKey(id);
+            var key = BuildCacheKey(applicationId, id);
             _cacheService.Remove(key);
         }
-        private string BuildCacheKey(Guid id)
+        private string BuildCacheKey(Guid applicationId, Guid id)
         {
-            return CachePrefix + id.ToString();
+            return CachePrefix + applicationId.ToString() + "-" + id.ToString();
         }
 
         private IQueryable<DeviceParameter> BuildQuery(Guid applicationId, DeviceParameterQueryModel queryModel)

@@ -21,6 +21,7 @@ namespace GALREVAN.Mussurana.Business
         {
             var parameterSearch = await GetPageAsync(applicationId, new DeviceParameterQueryModel()
             {
+                PageSize = int.MaxValue,
                 Code = code
             });
             if (!parameterSearch.Content.Any())

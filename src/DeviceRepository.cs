@@ -159,7 +159,7 @@ namespace GALREVAN.Mussurana.Business
 
             await _dbContext.SaveChangesAsync();
             InvalidCache(entity.Id);
-            return entity;
+            return exist ?? entity;
         }
 
         public virtual async Task<Device> DeleteAsync(Guid applicationId, Guid id)
@@ -189,12 +189,16 @@ namespace GALREVAN.Mussurana.Business
             foreach (var item in exists)
             {
                 item.IsDeleted = true;
-                InvalidCache(item.Id);
             }
 
             _dbContext.Devices.UpdateRange(exists);
 
             await _dbContext.SaveChangesAsync();
+
+            foreach (var item in exists)
+            {
+                InvalidCache(item.Id);
+            }
 
             return exists.Select(x => x.Id);
         }

@@ -24,6 +24,7 @@ namespace GALREVAN.Mussurana.Business
         {
             var response = await GetPageAsync(applicationId, new DeviceQueryModel
             {
+                PageSize = int.MaxValue,
                 Code = code
             });
 
@@ -39,6 +40,7 @@ namespace GALREVAN.Mussurana.Business
         {
             var response = await GetPageAsync(applicationId, new DeviceQueryModel
             {
+                PageSize = int.MaxValue,
                 Serial = serial
             });
 

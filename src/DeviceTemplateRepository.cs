@@ -66,6 +66,9 @@ namespace GALREVAN.Mussurana.Business
             
             var prevSpace = await FindAsync(entity.Id);
 
+            if (prevSpace != null && prevSpace.ApplicationId != applicationId)
+                throw new ArgumentException("DeviceTemplateNotFound");
+
             if (prevSpace == null)
             {
 
@@ -99,7 +102,7 @@ namespace GALREVAN.Mussurana.Business
 
             await _dbContext.SaveChangesAsync();
             InvalidCache(entity.Id);
-            return entity;
+            return prevSpace ?? entity;
         }
         
         public virtual async Task<DeviceTemplate> DeleteAsync(Guid applicationId, Guid id)
@@ -133,11 +136,15 @@ namespace GALREVAN.Mussurana.Business
             foreach (var entity in exists)
             {
                 entity.IsDeleted = true;
-                InvalidCache(entity.Id);
             }
 
             _dbContext.DeviceTemplates.UpdateRange(exists);
             await _dbContext.SaveChangesAsync();
+
+            foreach (var entity in exists)
+            {
+                InvalidCache(entity.Id);
+            }
             
             return exists;
         }

@@ -22,7 +22,7 @@ namespace GALREVAN.Mussurana.Business
 
         public virtual async Task<DeviceTemplateResponseModel> FindByAliasAsync(Guid applicationId, string code)
         {
-            var page = await GetPageAsync(applicationId, new DeviceTemplateQueryModel { Code = code });
+            var page = await GetPageAsync(applicationId, new DeviceTemplateQueryModel { PageSize = int.MaxValue, Code = code });
             return !page.Content.Any()
                 ? null
                 : page.Content.FirstOrDefault(x => x.Code.Equals(code, StringComparison.OrdinalIgnoreCase));
@@ -61,7 +61,7 @@ namespace GALREVAN.Mussurana.Business
         public virtual async Task<DeviceTemplate> DeleteAsync(Guid applicationId, Guid id)
         {
             var deleted = await DeleteManyAsync(applicationId, new[] { id });
-            return deleted == null || !deleted.Any() ? null : deleted?.FirstOrDefault().AutoMap<CustomResponseDeleteModel,DeviceTemplate>();
+            return deleted == null || !deleted.Any() ? null : deleted?.FirstOrDefault(x => x.ErrorCode == "Success")?.AutoMap<CustomResponseDeleteModel,DeviceTemplate>();
         }
 
         public virtual async Task<IEnumerable<CustomResponseDeleteModel>> DeleteManyAsync(Guid applicationId,

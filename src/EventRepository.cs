@@ -36,7 +36,7 @@ namespace GALREVAN.Mussurana.Business
         /// <param name="id">Event unique identifier</param>
         public virtual async Task<Event> FindAsync(Guid applicationId, Guid id)
         {
-            var cacheKey = BuildCacheKey(id);
+            var cacheKey = BuildCacheKey(applicationId, id);
             return await _cacheService.GetOrCreate(cacheKey, async () =>
             {
                 return await _dbContext.Events
@@ -117,8 +117,8 @@ namespace GALREVAN.Mussurana.Business
                 _dbContext.Events.Update(exist);
             }
             await _dbContext.SaveChangesAsync();
-            InvalidCache(entity.Id);
-            return entity;
+            InvalidCache(applicationId, entity.Id);
+            return exist ?? entity;
         }
         
         #endregion
@@ -136,15 +136,15 @@ namespace GALREVAN.Mussurana.Business
 
         #region Helper Methods
 
-        private void InvalidCache(Guid id)
+        private void InvalidCache(Guid applicationId, Guid id)
         {
-            string cacheKey = BuildCacheKey(id);
+            string cacheKey = BuildCacheKey(applicationId, id);
             _cacheService.Remove(cacheKey);
         }
 
-        private string BuildCacheKey(Guid id)
+        private string BuildCacheKey(Guid applicationId, Guid id)
         {
-            return CachePrefix + id.ToString();
+            return CachePrefix + applicationId.ToString() + "-" + id.ToString();
         }
 
         #endregion

@@ -112,6 +112,10 @@ namespace GALREVAN.Mussurana.Business
                 entity.Id = Guid.NewGuid();
             }
             var exist = await FindAsync(entity.Id);
+            if (exist != null && exist.ApplicationId != applicationId)
+            {
+                throw new ArgumentException("FarmNotFound");
+            }
             if (exist == null)
             {
                 entity.ApplicationId = applicationId;
@@ -148,7 +152,7 @@ namespace GALREVAN.Mussurana.Business
             }
             await _dbContext.SaveChangesAsync();
             InvalidCache(entity.Id);
-            return entity;
+            return exist ?? entity;
         }
         /// <summary>
         /// Delete entity
@@ -182,12 +186,12 @@ namespace GALREVAN.Mussurana.Business
                 throw new ArgumentException("FarmNotFound");
             }
 
+            _dbContext.Farms.RemoveRange(exists);
+            await _dbContext.SaveChangesAsync();
             foreach (var item in exists)
             {
                 InvalidCache(item.Id);
             }
-            _dbContext.Farms.RemoveRange(exists);
-            await _dbContext.SaveChangesAsync();
             return exists;
         }
         #endregion

@@ -39,6 +39,7 @@ namespace GALREVAN.Mussurana.Business
         {
             var collection = await GetPageAsync(applicationId, new FarmQueryModel
             {
+                PageSize = int.MaxValue,
                 Code = code
             });
             // An empty page means no farm has the code.
@@ -47,7 +48,7 @@ namespace GALREVAN.Mussurana.Business
                 return null;
             }
             // Only a case-insensitive full match on the code is accepted. This returns null when
-            // the page holds no such farm.
+            // no farm whose code contains this one is such a match.
             return collection.Content.FirstOrDefault(x => x.Code.Equals(code, StringComparison.OrdinalIgnoreCase));
         }
 
@@ -189,7 +190,7 @@ namespace GALREVAN.Mussurana.Business
             var rootPath = _environment.WebRootPath;
             var pathFolder = "TemplateFile";
             var templateFile = Path.Combine(rootPath, pathFolder, "TemplateFileFarms.xlsx");
-            var virtualFile = Path.Combine(rootPath, pathFolder, "Virtual_TemplateFileFarms.xlsx");
+            var virtualFile = Path.Combine(rootPath, pathFolder, $"Virtual_{Guid.NewGuid()}_TemplateFileFarms.xlsx");
 
             var entities = (await _farmRepository.GetAllAsync(applicationId, queryModel)).ToList();
 
@@ -278,9 +279,9 @@ namespace GALREVAN.Mussurana.Business
                 handler = new ExcelFileHandler(fullPath, model.File);
                 handler.DefaultConfigureExcel();
                 var worksheet = handler.GetWorksheet(0);
-                // This counts the non-blank rows. Row 1 is the header, so data is read from row 2
-                // up to that count; a header with 3 data rows gives 4, so rows 2 to 4 are read.
-                var totalRow = worksheet.Range.Rows.Count(x => !x.IsBlank);
+                // This counts the used rows, blank ones between them included. Row 1 is the header,
+                // so data is read from row 2 up to that count; blank rows are skipped as blank codes.
+                var totalRow = worksheet.Range.Rows.Count();
                 var farmList = new List<Farm>();
                 for (int row = 2; row < totalRow + 1; row++)
                 {
@@ -313,7 +314,7 @@ namespace GALREVAN.Mussurana.Business
             var rootPath = _environment.WebRootPath;
             var pathFolder = "TemplateFile";
             var templateFile = Path.Combine(rootPath, pathFolder, "TemplateFileFarms.xlsx");
-            var virtualFile = Path.Combine(rootPath, pathFolder, "Virtual_TemplateFileFarms.xlsx");
+            var virtualFile = Path.Combine(rootPath, pathFolder, $"Virtual_{Guid.NewGuid()}_TemplateFileFarms.xlsx");
             ExcelFileHandler handler = null;
             try
             {
@@ -360,12 +361,6 @@ namespace GALREVAN.Mussurana.Business
                 {
                     FieldName = "TotalInvestment",
                     FieldValues = range[row,12].Text,
-                    Id = Guid.NewGuid()
-                },
-                new MetaField
-                {
-                    FieldName = "NumOfLaborerRegular",
-                    FieldValues = range[row,13].Text,
                     Id = Guid.NewGuid()
                 },
                 new MetaField

@@ -87,6 +87,10 @@ namespace GALREVAN.Mussurana.Business
                 entity.Id = Guid.NewGuid();
             }
             var exist = await FindAsync(entity.Id);
+            if (exist != null && exist.ApplicationId != applicationId)
+            {
+                throw new ArgumentException("SiteNotFound");
+            }
             if (exist == null)
             {
                 if (entity.ActiveTime.HasValue)
@@ -106,7 +110,7 @@ namespace GALREVAN.Mussurana.Business
                 exist.Name = entity.Name;
                 exist.ImageUrl = entity.ImageUrl;
                 exist.Symbol = entity.Symbol;
-                exist.ActiveTime = entity.ActiveTime;
+                exist.ActiveTime = entity.ActiveTime.HasValue ? _dateTimeConverter.ConvertToUtc(entity.ActiveTime.Value) : null;
                 exist.Address = entity.Address;
                 exist.Latitude = entity.Latitude;
                 exist.Longitude = entity.Longitude;
@@ -122,7 +126,7 @@ namespace GALREVAN.Mussurana.Business
             }
             await _dbContext.SaveChangesAsync();
             InvalidCache(entity.Id);
-            return entity;
+            return exist ?? entity;
         }
 
         public virtual async Task<Site> DeleteAsync(Guid applicationId, Guid id)
@@ -149,10 +153,13 @@ namespace GALREVAN.Mussurana.Business
             foreach (var item in exists)
             {
                 item.IsDeleted = true;
-                InvalidCache(item.Id);
             }
             _dbContext.Sites.UpdateRange(exists);
             await _dbContext.SaveChangesAsync();
+            foreach (var item in exists)
+            {
+                InvalidCache(item.Id);
+            }
             return exists;
         }
 

@@ -30,14 +30,14 @@ namespace GALREVAN.Mussurana.Business
 
         public virtual async Task<SiteResponseModel> FindByAliasAsync(Guid applicationId, string code)
         {
-            Pagination<SiteResponseModel> result = await GetPageAsync(applicationId, new SiteQueryModel { Code = code });
+            Pagination<SiteResponseModel> result = await GetPageAsync(applicationId, new SiteQueryModel { PageSize = int.MaxValue, Code = code });
             if (!result.Content.Any())
             {
                 return null;
             }
 
-            // The page query filters by Code, but the match is rechecked here ignoring case; a
-            // page whose sites all differ by more than case still yields null.
+            // The page query holds every site whose code contains this one; the full match is
+            // rechecked here ignoring case, and sites that differ by more than case yield null.
             return result.Content.FirstOrDefault(x =>
                 x.Code.Equals(code, StringComparison.OrdinalIgnoreCase));
         }
@@ -45,7 +45,7 @@ namespace GALREVAN.Mussurana.Business
         public virtual async Task<SiteResponseModel> GetByIdAsync(Guid applicationId, Guid id)
         {
             var site = await _iSiteRepository.FindAsync(id);
-            return site.AutoMap<Site, SiteResponseModel>();
+            return site?.ApplicationId == applicationId ? site.AutoMap<Site, SiteResponseModel>() : null;
         }
 
         public virtual async Task<Pagination<SiteResponseModel>> GetPageAsync(Guid applicationId, SiteQueryModel queryModel)

@@ -18,6 +18,7 @@ namespace GALREVAN.Mussurana.Business.Tests
             var ph = await NewParameter("PH");
 
             Assert.Equal(("TEMP", "°C", App), ((await Parameters(s => s.GetByIdAsync(App, temperature.Id))).Code, temperature.Unit, temperature.ApplicationId));
+            Assert.Null(await Parameters(s => s.GetByIdAsync(Guid.NewGuid(), temperature.Id)));
             await Parameters(s => s.SaveAsync(App, new DeviceParameter { Id = temperature.Id, Code = "TEMP", Name = "Temperature" }, Actor));
             Assert.Equal("Temperature", (await Parameters(s => s.GetByIdAsync(App, temperature.Id))).Name);
             Assert.Equal(3, (await Parameters(s => s.GetPageAsync(App, new DeviceParameterQueryModel()))).TotalRecords);
@@ -32,6 +33,10 @@ namespace GALREVAN.Mussurana.Business.Tests
         public async Task SaveAndDelete_RefuseADuplicateCodeAndAnUnknownParameter()
         {
             await NewParameter("DUP-P");
+            for (var i = 10; i < 30; i++)
+            {
+                await NewParameter("DUP-P-" + i);
+            }
 
             await Refused(() => NewParameter("dup-p"), "CodeExists");
             await Refused(() => Parameters(s => s.DeleteAsync(App, Guid.NewGuid())), "DeviceParameterNotFound");

@@ -38,6 +38,10 @@ namespace GALREVAN.Mussurana.Business.Tests
         public async Task SaveAsync_RefusesACodeOrSerialThatAnotherDeviceHolds()
         {
             var device = await NewDevice("DC-1");
+            for (var i = 10; i < 30; i++)
+            {
+                await NewDevice("DC-1-" + i);
+            }
 
             await Refused(() => Devices(s => s.SaveAsync(App, new Device { Code = "dc-1", Serial = "NEW" }, Actor)), "CodeExists");
             await Refused(() => Devices(s => s.SaveAsync(App, new Device { Code = "DC-2", Serial = "sn-dc-1" }, Actor)), "SerialExists");

@@ -21,6 +21,11 @@ namespace GALREVAN.Mussurana.Business.Tests
             var bySite = await Call<IEventService, IEnumerable<EventResponseModel>>(s => s.GetAllAsync(App, new EventQueryModel { SiteId = site1 }));
             Assert.Equal("E-1,E-3", string.Join(",", bySite.Select(x => x.Code).OrderBy(x => x)));
             Assert.All(bySite, x => Assert.Equal((41.5, "°C"), (x.MeasurementValue, x.Unit)));
+
+            var id = page.Content.First().Id;
+            Task<Event> Find(Guid applicationId) => Call<IEventRepository, Event>(r => ((EventRepository)r).FindAsync(applicationId, id));
+            Assert.Equal("E-3", (await Find(App)).Code);
+            Assert.Null(await Find(Guid.NewGuid()));
         }
     }
 }

@@ -113,6 +113,24 @@ namespace GALREVAN.Mussurana.Business.Tests
         }
 
         [Fact]
+        public async Task ExportAndTemplate_LeaveTheWorkingCopyOfARequestStillRunningAlone()
+        {
+            // The working copy of an export that another request is still making.
+            var inUse = Path.Combine(TemplateFolder, "Virtual_TemplateFileFarms.xlsx");
+            File.WriteAllText(inUse, "in use");
+            try
+            {
+                using var export = await Farms(s => s.ExportFile(App, new FarmQueryModel()));
+                using var template = await Farms(s => s.GetTemplateFile());
+                Assert.Equal("in use", File.ReadAllText(inUse));
+            }
+            finally
+            {
+                File.Delete(inUse);
+            }
+        }
+
+        [Fact]
         public async Task GetTemplateFile_ReturnsTheTemplateWorkbook()
         {
             using var template = await Farms(s => s.GetTemplateFile());

@@ -32,9 +32,14 @@ namespace GALREVAN.Mussurana.Business.Tests
         public async Task SaveAsync_RefusesACodeThatAnotherFarmOfTheApplicationHolds()
         {
             var farm = await NewFarm("Dup-1");
+            for (var i = 10; i < 30; i++)
+            {
+                await NewFarm("Dup-1-" + i);
+            }
 
             await Refused(() => NewFarm("dup-1"), "CodeExists");
             await Farms(s => s.SaveAsync(App, new Farm { Id = farm.Id, Code = "Dup-1", Name = "Kept its code" }, Actor));
+            await Refused(() => Farms(s => s.SaveAsync(Guid.NewGuid(), new Farm { Id = farm.Id, Code = "Dup-1", Name = "Taken" }, Actor)), "FarmNotFound");
             Assert.Equal("Kept its code", (await Farms(s => s.GetByIdAsync(farm.Id)))!.Name);
             await Farms(s => s.SaveAsync(Guid.NewGuid(), new Farm { Code = "Dup-1" }, Actor));
         }

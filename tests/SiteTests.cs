@@ -21,8 +21,14 @@ namespace GALREVAN.Mussurana.Business.Tests
             await Sites(s => s.SaveAsync(App, new Site { Id = site.Id, Code = "S-1", Name = "Renamed", FarmId = farm.Id, ActiveTime = new DateTime(2026, 2, 1), DeviceObjIds = new List<Guid> { deviceId } }, Actor));
             read = await Sites(s => s.GetByIdAsync(App, site.Id));
             Assert.Equal(("Renamed", deviceId), (read!.Name, Assert.Single(read.DeviceObjIds!)));
+            Assert.Equal(new DateTime(2026, 1, 31, 17, 0, 0, DateTimeKind.Utc), read.ActiveTime);
             Assert.Equal(site.Id, Assert.Single((await Sites(s => s.GetPageAsync(App, new SiteQueryModel()))).Content).Id);
             Assert.Equal(site.Id, Assert.Single(await Sites(s => s.GetAllByFarmAsync(App, farm.Id))).Id);
+
+            var otherApp = Guid.NewGuid();
+            Assert.Null(await Sites(s => s.GetByIdAsync(otherApp, site.Id)));
+            await Refused(() => Sites(s => s.SaveAsync(otherApp, new Site { Id = site.Id, Code = "S-1", Name = "Taken" }, Actor)), "SiteNotFound");
+            Assert.Equal("Renamed", (await Sites(s => s.GetByIdAsync(App, site.Id)))!.Name);
 
             await Sites(s => s.DeleteAsync(App, site.Id));
             Assert.Null(await Sites(s => s.GetByIdAsync(App, site.Id)));
@@ -34,6 +40,10 @@ namespace GALREVAN.Mussurana.Business.Tests
         public async Task SaveAsync_RefusesACodeThatAnotherSiteOfTheApplicationHolds()
         {
             var site = await NewSite("Dup-S");
+            for (var i = 10; i < 30; i++)
+            {
+                await NewSite("Dup-S-" + i);
+            }
 
             await Refused(() => NewSite("DUP-s"), "CodeExists");
             await Sites(s => s.SaveAsync(App, new Site { Id = site.Id, Code = "Dup-S", Name = "Kept its code" }, Actor));
