@@ -106,7 +106,7 @@ namespace GALREVAN.Mussurana.Business
             return await _farmRepository.DeleteAsync(applicationId, id);
         }
 
-        public virtual async Task<IEnumerable<CustomResponseDeleteModel>> DeleteManyAsync(Guid applicationId, IEnumerable<System.Guid> ids)
+        public virtual async Task<IEnumerable<CustomResponseDeleteModel>> DeleteManyAsync(Guid applicationId, IEnumerable<Guid> ids)
         {
             var result = new List<CustomResponseDeleteModel>();
 

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Npgsql.EntityFrameworkCore.PostgreSQL.Infrastructure;
 using GALREVAN.Mussurana.Business.Statistics;
 using GALREVAN.Mussurana.DB.Configs;
 using Syncfusion.Licensing;
@@ -43,7 +42,7 @@ namespace GALREVAN.Mussurana.Business
             var dbSettings = configuration.GetSection("SmartConnectDbSettings").Get<SmartConnectDbSettings>();
             if (dbSettings == null || string.IsNullOrWhiteSpace(dbSettings.ConnectionString))
             {
-                dbSettings = configuration.GetSection("DbSettings").Get<SmartConnectDbSettings>();;
+                dbSettings = configuration.GetSection("DbSettings").Get<SmartConnectDbSettings>();
             }
             services.AddDbContextPool<MussuranaPostgresDbContext>(x => { x.UseNpgsql(dbSettings.ConnectionString); });
         }

@@ -4,7 +4,6 @@ using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Extensions;
 using GALREVAN.Framework.DB.Extensions;
-using GALREVAN.Mussurana.Business;
 using GALREVAN.Mussurana.Entities;
 using GALREVAN.Mussurana.Models;
 using GALREVAN.Musurana.DB;
