@@ -101,7 +101,7 @@ namespace GALREVAN.Mussurana.Business
             var exist = await _dbContext.DeviceParameters.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id);
             if (exist == null)
             {
-                throw new ArgumentException("DeviceParameterNotFound");
+                throw new ArgumentException(IDeviceParameterService.MessageDeviceParameterNotFound);
             }
             _dbContext.DeviceParameters.Remove(exist);
             await _dbContext.SaveChangesAsync();
@@ -113,7 +113,7 @@ namespace GALREVAN.Mussurana.Business
             var exists = await _dbContext.DeviceParameters.Where(x => x.ApplicationId == applicationId && ids.Contains(x.Id)).ToListAsync();
             if (exists == null)
             {
-                throw new ArgumentException("DeviceParameterNotFound");
+                throw new ArgumentException(IDeviceParameterService.MessageDeviceParameterNotFound);
             }
             _dbContext.DeviceParameters.RemoveRange(exists);
             await _dbContext.SaveChangesAsync();

@@ -44,7 +44,7 @@ namespace GALREVAN.Mussurana.Business
         {
             if(!await IsCodeAvailable(applicationId,entity.Code,entity.Id))
             {
-                throw new ArgumentException("CodeExists");
+                throw new ArgumentException(IDeviceParameterService.MessageCodeExists);
             }
             return await _iDeviceParameterRepository.SaveAsync(applicationId, entity, actorId);
         }

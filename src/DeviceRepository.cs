@@ -118,7 +118,7 @@ namespace GALREVAN.Mussurana.Business
 
             if (exist != null && exist.ApplicationId != applicationId)
             {
-                throw new ArgumentException("DeviceNotFound");
+                throw new ArgumentException(IDeviceService.MessageDeviceNotFound);
             }
 
             if (exist == null)
@@ -167,7 +167,7 @@ namespace GALREVAN.Mussurana.Business
             var exist = await _dbContext.Devices.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id);
             if (exist == null)
             {
-                throw new ArgumentException("DeviceNotFound");
+                throw new ArgumentException(IDeviceService.MessageDeviceNotFound);
             }
 
             exist.IsDeleted = true;
@@ -183,7 +183,7 @@ namespace GALREVAN.Mussurana.Business
             var exists = await _dbContext.Devices.Where(x => x.ApplicationId == applicationId && ids.Contains(x.Id)).ToListAsync();
             if (exists == null)
             {
-                throw new ArgumentException("DeviceNotFound");
+                throw new ArgumentException(IDeviceService.MessageDeviceNotFound);
             }
 
             foreach (var item in exists)

@@ -128,8 +128,8 @@ namespace GALREVAN.Mussurana.Business
 
         public virtual async Task<Device> SaveAsync(Guid applicationId, Device entity, Guid actorId)
         {
-            if (!await IsCodeAvailable(applicationId, entity.Code, entity.Id)) throw new ArgumentException("CodeExists");
-            if (!await IsSerialAvailable(applicationId, entity.Serial, entity.Id)) throw new ArgumentException("SerialExists");
+            if (!await IsCodeAvailable(applicationId, entity.Code, entity.Id)) throw new ArgumentException(IDeviceService.MessageCodeExists);
+            if (!await IsSerialAvailable(applicationId, entity.Serial, entity.Id)) throw new ArgumentException(IDeviceService.MessageSerialExists);
 
             return await _iDeviceRepository.SaveAsync(applicationId, entity, actorId);
         }
@@ -139,7 +139,7 @@ namespace GALREVAN.Mussurana.Business
             var entity = await _iDeviceRepository.FindAsync(configModel.Id);
             if (entity == null)
             {
-                throw new ArgumentException("DeviceNotFound");
+                throw new ArgumentException(IDeviceService.MessageDeviceNotFound);
             }
 
             entity.ThresholdConfigObjs = configModel.ThresholdConfigObjs;

@@ -67,7 +67,7 @@ namespace GALREVAN.Mussurana.Business
             var prevSpace = await FindAsync(entity.Id);
 
             if (prevSpace != null && prevSpace.ApplicationId != applicationId)
-                throw new ArgumentException("DeviceTemplateNotFound");
+                throw new ArgumentException(IDeviceTemplateService.MessageDeviceTemplateNotFound);
 
             if (prevSpace == null)
             {
@@ -110,7 +110,7 @@ namespace GALREVAN.Mussurana.Business
             var exist = await _dbContext.DeviceTemplates.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id && !x.IsDeleted);
             if (exist == null)
             {
-                throw new ArgumentException("DeviceTemplateNotFound");
+                throw new ArgumentException(IDeviceTemplateService.MessageDeviceTemplateNotFound);
             }
 
             exist.IsDeleted = true;
@@ -130,7 +130,7 @@ namespace GALREVAN.Mussurana.Business
                 .ToListAsync();
             if (exists == null)
             {
-                throw new ArgumentException("DeviceTemplateNotFound");
+                throw new ArgumentException(IDeviceTemplateService.MessageDeviceTemplateNotFound);
             }
 
             foreach (var entity in exists)

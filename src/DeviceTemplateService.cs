@@ -52,7 +52,7 @@ namespace GALREVAN.Mussurana.Business
         {
             var isCodeAvailable = await IsCodeAvailable(applicationId, entity.Code, entity.Id);
             if (!isCodeAvailable)
-                throw new ArgumentException("CodeExists");
+                throw new ArgumentException(IDeviceTemplateService.MessageCodeExists);
             
             var saved = await _iDeviceTemplateRepository.SaveAsync(applicationId, entity, actorId);
             return saved;
@@ -81,7 +81,7 @@ namespace GALREVAN.Mussurana.Business
                         Id = item.Id,
                         Name = item.Name,
                         ErrorCode = "Failed",
-                        ErrorMessage = "DeviceTemplateIsBeingUsed"
+                        ErrorMessage = IDeviceTemplateService.MessageDeviceTemplateIsBeingUsed
                     });
                 }
             }

@@ -114,7 +114,7 @@ namespace GALREVAN.Mussurana.Business
             var exist = await FindAsync(entity.Id);
             if (exist != null && exist.ApplicationId != applicationId)
             {
-                throw new ArgumentException("FarmNotFound");
+                throw new ArgumentException(IFarmService.MessageFarmNotFound);
             }
             if (exist == null)
             {
@@ -165,7 +165,7 @@ namespace GALREVAN.Mussurana.Business
 
             if (exist == null)
             {
-                throw new ArgumentException("FarmNotFound");
+                throw new ArgumentException(IFarmService.MessageFarmNotFound);
             }
             _dbContext.Farms.Remove(exist);
             await _dbContext.SaveChangesAsync();
@@ -183,7 +183,7 @@ namespace GALREVAN.Mussurana.Business
                 .ToListAsync();
             if (exists == null)
             {
-                throw new ArgumentException("FarmNotFound");
+                throw new ArgumentException(IFarmService.MessageFarmNotFound);
             }
 
             _dbContext.Farms.RemoveRange(exists);

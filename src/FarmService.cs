@@ -5,6 +5,7 @@ using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.Framework.Entities.Metadata.Extensions;
+using GALREVAN.Mussurana.Business.Constants;
 using GALREVAN.Mussurana.Entities;
 using GALREVAN.Mussurana.Models;
 using GALREVAN.Musurana.Models.Common;
@@ -97,7 +98,7 @@ namespace GALREVAN.Mussurana.Business
             // Uniqueness is checked before the repository save, so a duplicate never reaches
             // storage.
             if (!await IsCodeAvailable(applicationId, entity.Code, entity.Id))
-                throw new ArgumentException("CodeExists");
+                throw new ArgumentException(IFarmService.MessageCodeExists);
             return await _farmRepository.SaveAsync(applicationId, entity, actorId);
         }
 
@@ -131,7 +132,7 @@ namespace GALREVAN.Mussurana.Business
                         Id = item.Id,
                         Name = item.Name,
                         ErrorCode = "Failed",
-                        ErrorMessage = "FarmIsBeingUsed"
+                        ErrorMessage = IFarmService.MessageFarmIsBeingUsed
                     });
                 }
             }
@@ -188,7 +189,7 @@ namespace GALREVAN.Mussurana.Business
             // The template is copied to a working file first, so the shared template on disk is
             // never modified.
             var rootPath = _environment.WebRootPath;
-            var pathFolder = "TemplateFile";
+            var pathFolder = FileFlowContants.TemplatePath;
             var templateFile = Path.Combine(rootPath, pathFolder, "TemplateFileFarms.xlsx");
             var virtualFile = Path.Combine(rootPath, pathFolder, $"Virtual_{Guid.NewGuid()}_TemplateFileFarms.xlsx");
 
@@ -231,7 +232,7 @@ namespace GALREVAN.Mussurana.Business
         public static string GetPathByFile(IFormFile source)
         {
             var rootPath = AppDomain.CurrentDomain.BaseDirectory;
-            var pathFolder = "Import";
+            var pathFolder = FileFlowContants.Import;
 
             string virtualPath = Path.Combine(rootPath, pathFolder);
             if (!Directory.Exists(virtualPath))
@@ -312,7 +313,7 @@ namespace GALREVAN.Mussurana.Business
         public async Task<MemoryStream> GetTemplateFile()
         {
             var rootPath = _environment.WebRootPath;
-            var pathFolder = "TemplateFile";
+            var pathFolder = FileFlowContants.TemplatePath;
             var templateFile = Path.Combine(rootPath, pathFolder, "TemplateFileFarms.xlsx");
             var virtualFile = Path.Combine(rootPath, pathFolder, $"Virtual_{Guid.NewGuid()}_TemplateFileFarms.xlsx");
             ExcelFileHandler handler = null;

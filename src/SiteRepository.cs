@@ -88,7 +88,7 @@ namespace GALREVAN.Mussurana.Business
             var exist = await FindAsync(entity.Id);
             if (exist != null && exist.ApplicationId != applicationId)
             {
-                throw new ArgumentException("SiteNotFound");
+                throw new ArgumentException(ISiteService.MessageSiteNotFound);
             }
             if (exist == null)
             {
@@ -133,7 +133,7 @@ namespace GALREVAN.Mussurana.Business
             var exist = await _dbContext.Sites.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id && !x.IsDeleted);
             if (exist == null)
             {
-                throw new ArgumentException("SiteNotFound");
+                throw new ArgumentException(ISiteService.MessageSiteNotFound);
             }
             exist.IsDeleted = true;
             _dbContext.Sites.Update(exist);
@@ -147,7 +147,7 @@ namespace GALREVAN.Mussurana.Business
             var exists = await _dbContext.Sites.Where(x => x.ApplicationId == applicationId && ids.Contains(x.Id) && !x.IsDeleted).ToListAsync();
             if (exists == null)
             {
-                throw new ArgumentException("SiteNotFound");
+                throw new ArgumentException(ISiteService.MessageSiteNotFound);
             }
             foreach (var item in exists)
             {

@@ -124,7 +124,7 @@ namespace GALREVAN.Mussurana.Business
             // case; throws ArgumentException with "CodeExists" otherwise.
             if (!await IsCodeAvailable(applicationId, entity.Code, entity.Id))
             {
-                throw new ArgumentException("CodeExists");
+                throw new ArgumentException(ISiteService.MessageCodeExists);
             }
 
             return await _iSiteRepository.SaveAsync(applicationId, entity, actorId);
@@ -161,7 +161,7 @@ namespace GALREVAN.Mussurana.Business
                         Id = id.Id,
                         Name = id.Name,
                         ErrorCode = "Failed",
-                        ErrorMessage = "SiteIsBeingUsed",
+                        ErrorMessage = ISiteService.MessageSiteIsBeingUsed,
                     });
                 }
             }

@@ -24,6 +24,6 @@ namespace GALREVAN.Mussurana.Business.Constants
         /// Declared static rather than const because the path is built at run time from the
         /// application's base directory. It is not readonly, so any code can reassign it.
         /// </summary>
-        public static string FolderPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportFile");
+        public static string FolderPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Export);
     }
 }
