@@ -47,16 +47,16 @@ namespace GALREVAN.Mussurana.Business
             queryModel.PageSize ??= 20;
             queryModel.CurrentPage ??= 1;
             var query = BuildQuery(applicationId, queryModel);
-            var additionalWhereClause = string.Empty;
+            var sort = string.Empty;
             if (string.IsNullOrWhiteSpace(queryModel.Sort) || queryModel.Sort.Equals("-LastModifiedOnDate"))
             {
                 query = query.OrderByDescending(x => x.LastModifiedOnDate);
             }
             else
             {
-                additionalWhereClause = queryModel.Sort;
+                sort = queryModel.Sort;
             }
-            return await query.GetPagedAsync(queryModel.CurrentPage.Value, queryModel.PageSize.Value, additionalWhereClause);
+            return await query.GetPagedAsync(queryModel.CurrentPage.Value, queryModel.PageSize.Value, sort);
         }
 
         public virtual async Task<DeviceParameter> SaveAsync(Guid applicationId, DeviceParameter entity, Guid actorId)

@@ -54,10 +54,10 @@ namespace GALREVAN.Mussurana.Business
 
         public virtual async Task<DeviceResponseModel?> GetByIdAsync(Guid id)
         {
-            var query = await _iDeviceRepository.FindAsync(id);
-            if (query == null) return null;
+            var entity = await _iDeviceRepository.FindAsync(id);
+            if (entity == null) return null;
 
-            var result = query.AutoMap<Device, DeviceResponseModel>();
+            var result = entity.AutoMap<Device, DeviceResponseModel>();
 
             if (!result.TemplateId.HasValue) return result;
 
@@ -108,12 +108,12 @@ namespace GALREVAN.Mussurana.Business
             var listSite = await _siteService.GetAllByFarmAsync(applicationId, farmId);
             if (listSite != null && listSite.Any())
             {
-                foreach (var farm in listSite)
+                foreach (var site in listSite)
                 {
                     var page = await GetPageAsync(applicationId, new DeviceQueryModel
                     {
                         PageSize = int.MaxValue,
-                        SiteId = farm.Id
+                        SiteId = site.Id
                     });
                     if (page != null && page.Content != null && page.Content.Any())
                     {

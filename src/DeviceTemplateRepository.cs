@@ -50,13 +50,13 @@ namespace GALREVAN.Mussurana.Business
             queryModel.CurrentPage ??= 1;
 
             var query = BuildQuery(applicationId, queryModel);
-            var assetSort = string.Empty;
+            var sort = string.Empty;
             if (string.IsNullOrWhiteSpace(queryModel.Sort) || queryModel.Sort.Equals("-LastModifiedOnDate"))
                 query = query.OrderByDescending(x => x.LastModifiedOnDate);
             else
-                assetSort = queryModel.Sort;
+                sort = queryModel.Sort;
 
-            return await query.GetPagedAsync(queryModel.CurrentPage.Value, queryModel.PageSize.Value, assetSort);
+            return await query.GetPagedAsync(queryModel.CurrentPage.Value, queryModel.PageSize.Value, sort);
         }
 
         public virtual async Task<DeviceTemplate> SaveAsync(Guid applicationId, DeviceTemplate entity, Guid actorId)
@@ -64,12 +64,12 @@ namespace GALREVAN.Mussurana.Business
             if (entity.Id == Guid.Empty)
                 entity.Id = Guid.NewGuid();
             
-            var prevSpace = await FindAsync(entity.Id);
+            var exist = await FindAsync(entity.Id);
 
-            if (prevSpace != null && prevSpace.ApplicationId != applicationId)
+            if (exist != null && exist.ApplicationId != applicationId)
                 throw new ArgumentException(IDeviceTemplateService.MessageDeviceTemplateNotFound);
 
-            if (prevSpace == null)
+            if (exist == null)
             {
 
                 entity.ApplicationId = applicationId;
@@ -82,27 +82,27 @@ namespace GALREVAN.Mussurana.Business
             }
             else
             {
-                prevSpace.Code = entity.Code;
-                prevSpace.Name = entity.Name;
-                prevSpace.ImageUrl = entity.ImageUrl;
-                prevSpace.Model = entity.Model;
-                prevSpace.Manufacturer = entity.Manufacturer;
-                prevSpace.YearOfManufacture = entity.YearOfManufacture;
-                prevSpace.OperationUnit = entity.OperationUnit;
-                prevSpace.ThresholdConfigObjs = entity.ThresholdConfigObjs;
-                prevSpace.Description = entity.Description;
-                prevSpace.Order = entity.Order;
-                prevSpace.IsActive = entity.IsActive;
-                prevSpace.TechnicalSpecifications = entity.TechnicalSpecifications;
-                prevSpace.LastModifiedOnDate = _dateTimeConverter.ConvertNowToUtc();
-                prevSpace.LastModifiedByUserId = actorId;
+                exist.Code = entity.Code;
+                exist.Name = entity.Name;
+                exist.ImageUrl = entity.ImageUrl;
+                exist.Model = entity.Model;
+                exist.Manufacturer = entity.Manufacturer;
+                exist.YearOfManufacture = entity.YearOfManufacture;
+                exist.OperationUnit = entity.OperationUnit;
+                exist.ThresholdConfigObjs = entity.ThresholdConfigObjs;
+                exist.Description = entity.Description;
+                exist.Order = entity.Order;
+                exist.IsActive = entity.IsActive;
+                exist.TechnicalSpecifications = entity.TechnicalSpecifications;
+                exist.LastModifiedOnDate = _dateTimeConverter.ConvertNowToUtc();
+                exist.LastModifiedByUserId = actorId;
                 
-                _dbContext.DeviceTemplates.Update(prevSpace);
+                _dbContext.DeviceTemplates.Update(exist);
             }
 
             await _dbContext.SaveChangesAsync();
             InvalidCache(entity.Id);
-            return prevSpace ?? entity;
+            return exist ?? entity;
         }
         
         public virtual async Task<DeviceTemplate> DeleteAsync(Guid applicationId, Guid id)

@@ -68,9 +68,9 @@ namespace GALREVAN.Mussurana.Business
     IEnumerable<Guid> ids)
         {
             var result = new List<CustomResponseDeleteModel>();
-            var distinctIds = ids as Guid[] ?? ids.ToArray();
-            var listDeletedIds = distinctIds.Distinct();
-            var beingUsedByDevices = await ListBeingUsedByDevice(applicationId, distinctIds);
+            var arrayIds = ids as Guid[] ?? ids.ToArray();
+            var listDeletedIds = arrayIds.Distinct();
+            var beingUsedByDevices = await ListBeingUsedByDevice(applicationId, arrayIds);
             if(beingUsedByDevices != null && beingUsedByDevices.Any())
             {
                 listDeletedIds =  listDeletedIds.Except(beingUsedByDevices.Select(s => s.Id).ToList());

@@ -29,11 +29,11 @@ namespace GALREVAN.Mussurana.Business
         private readonly ISiteRepository _iSiteRepository;
         private readonly IWebHostEnvironment _environment;
 
-        public FarmService(IFarmRepository farmRepository, ISiteRepository iSiteRepository, IWebHostEnvironment enviroment)
+        public FarmService(IFarmRepository farmRepository, ISiteRepository iSiteRepository, IWebHostEnvironment environment)
         {
             _farmRepository = farmRepository;
             _iSiteRepository = iSiteRepository;
-            _environment = enviroment;
+            _environment = environment;
         }
 
         public virtual async Task<FarmResponseModel> GetByAliasAsync(Guid applicationId, string code)
@@ -79,8 +79,8 @@ namespace GALREVAN.Mussurana.Business
 
         public virtual async Task<Pagination<FarmResponseModel>> GetPageAsync(Guid applicationId, FarmQueryModel queryModel)
         {
-            var entity = await _farmRepository.GetPageAsync(applicationId, queryModel);
-            return entity.AutoMap<Farm, FarmResponseModel>();
+            var page = await _farmRepository.GetPageAsync(applicationId, queryModel);
+            return page.AutoMap<Farm, FarmResponseModel>();
         }
 
         public virtual async Task<IEnumerable<FarmResponseModel>> GetAllAsync(Guid applicationId, FarmQueryModel queryModel)

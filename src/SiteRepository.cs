@@ -28,8 +28,8 @@ namespace GALREVAN.Mussurana.Business
         {
             _dbContext = dbContext;
             _cacheService = cacheService;
-            var vietnamTimeZone = TimeZoneInfo.FindSystemTimeZoneById(configuration["TimeZoneId"]);
-            _dateTimeConverter = new DateTimeConverter(vietnamTimeZone);
+            var timeZone = TimeZoneInfo.FindSystemTimeZoneById(configuration["TimeZoneId"]);
+            _dateTimeConverter = new DateTimeConverter(timeZone);
         }
 
         public virtual async Task<IEnumerable<Site>> GetAllAsync(Guid applicationId, SiteQueryModel queryModel)
@@ -214,12 +214,12 @@ namespace GALREVAN.Mussurana.Business
             }
             if (!string.IsNullOrEmpty(queryModel.FullTextSearch))
             {
-                var serachText = queryModel.FullTextSearch;
-                query = query.Where(x => x.Name.ToLower().Contains(serachText.ToLower())
-                    || x.Description.ToLower().Contains(serachText.ToLower())
-                    || x.Code.ToLower().Contains(serachText.ToLower())
-                    || x.Symbol.ToLower().Contains(serachText.ToLower())
-                    || x.Address.ToLower().Contains(serachText.ToLower()));
+                var searchText = queryModel.FullTextSearch;
+                query = query.Where(x => x.Name.ToLower().Contains(searchText.ToLower())
+                    || x.Description.ToLower().Contains(searchText.ToLower())
+                    || x.Code.ToLower().Contains(searchText.ToLower())
+                    || x.Symbol.ToLower().Contains(searchText.ToLower())
+                    || x.Address.ToLower().Contains(searchText.ToLower()));
             }
             return query;
         }

@@ -147,19 +147,19 @@ namespace GALREVAN.Mussurana.Business
 
             // Returns null, not an empty list, when no device uses any of the sites, so both cases
             // are checked.
-            var x = await ListBeingUsedByDevice(applicationId, arrIds);
-            if (x != null && x.Any())
+            var resultBeingUsed = await ListBeingUsedByDevice(applicationId, arrIds);
+            if (resultBeingUsed != null && resultBeingUsed.Any())
             {
                 // Sites that any device still references are removed from the delete set and
                 // reported as "Failed" with "SiteIsBeingUsed"; the rest go to the repository.
-                listDeletedIds = listDeletedIds.Except(x.Select(s => s.Id).ToList());
+                listDeletedIds = listDeletedIds.Except(resultBeingUsed.Select(s => s.Id).ToList());
 
-                foreach (var id in x)
+                foreach (var item in resultBeingUsed)
                 {
                     result.Add(new CustomResponseDeleteModel
                     {
-                        Id = id.Id,
-                        Name = id.Name,
+                        Id = item.Id,
+                        Name = item.Name,
                         ErrorCode = "Failed",
                         ErrorMessage = ISiteService.MessageSiteIsBeingUsed,
                     });
@@ -185,9 +185,9 @@ namespace GALREVAN.Mussurana.Business
 
         private async Task<bool> IsCodeAvailable(Guid applicationId, string alias, Guid? id)
         {
-           var x = await FindByAliasAsync(applicationId, alias);
+            var exist = await FindByAliasAsync(applicationId, alias);
 
-            if (x is null)
+            if (exist is null)
             {
                 return true;
             }
@@ -195,7 +195,7 @@ namespace GALREVAN.Mussurana.Business
             // With no id (null or empty) any existing site with this code makes the code
             // unavailable; with an id, the code is available only when the matching site is that
             // same site, so an edit may keep its own code.
-            return id is null || id == Guid.Empty ? false : x.Id == id;
+            return id is null || id == Guid.Empty ? false : exist.Id == id;
         }
 
         protected virtual async Task<IEnumerable<SiteResponseModel>> ListBeingUsedByDevice(Guid applicationId, IEnumerable<Guid> siteIds)
