@@ -33,14 +33,12 @@ namespace GALREVAN.Mussurana.Business
             var key = BuildCacheKey(applicationId, id);
             return await _cacheService.GetOrCreate(key, async () =>
             {
-                var result = await _dbContext.DeviceParameters.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id);
-                return result;
+                return await _dbContext.DeviceParameters.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id);
             });
         }
         public virtual async Task<IEnumerable<DeviceParameter>> GetAllAsync(Guid applicationId, DeviceParameterQueryModel queryModel)
         {
-            var query = BuildQuery(applicationId, queryModel);
-            return query.ToList();
+            return BuildQuery(applicationId, queryModel).ToList();
         }
         public virtual async Task<Pagination<DeviceParameter>> GetPageAsync(Guid applicationId, DeviceParameterQueryModel queryModel)
         {

@@ -122,8 +122,7 @@ namespace GALREVAN.Mussurana.Business
                 }
             }
 
-            result = result.Distinct().ToList();
-            return result;
+            return result.Distinct().ToList();
         }
 
         public virtual async Task<Device> SaveAsync(Guid applicationId, Device entity, Guid actorId)

@@ -50,12 +50,10 @@ namespace GALREVAN.Mussurana.Business
 
         public virtual async Task<DeviceTemplate> SaveAsync(Guid applicationId, DeviceTemplate entity, Guid actorId)
         {
-            var isCodeAvailable = await IsCodeAvailable(applicationId, entity.Code, entity.Id);
-            if (!isCodeAvailable)
+            if (!await IsCodeAvailable(applicationId, entity.Code, entity.Id))
                 throw new ArgumentException(IDeviceTemplateService.MessageCodeExists);
             
-            var saved = await _iDeviceTemplateRepository.SaveAsync(applicationId, entity, actorId);
-            return saved;
+            return await _iDeviceTemplateRepository.SaveAsync(applicationId, entity, actorId);
         }
         
         public virtual async Task<DeviceTemplate> DeleteAsync(Guid applicationId, Guid id)
@@ -118,8 +116,7 @@ namespace GALREVAN.Mussurana.Business
             if (listDevices.Any())
             {
                 var tempIdsBeingUsed = listDevices.Select(s => s.TemplateId.Value).ToArray();
-                var listTemps = await GetAllByListIds(applicationId,tempIdsBeingUsed);
-                return listTemps;
+                return await GetAllByListIds(applicationId,tempIdsBeingUsed);
             }
             return null;
         }

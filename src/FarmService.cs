@@ -204,7 +204,7 @@ namespace GALREVAN.Mussurana.Business
                 handler.DefaultConfigureExcel();
                 handler.GetWorksheet(0);
                 MapDataToSheet(handler, entities);
-                return await Task.FromResult(handler.SaveMemoryStream());
+                return handler.SaveMemoryStream();
             }
             catch (Exception ex)
             {
@@ -296,7 +296,7 @@ namespace GALREVAN.Mussurana.Business
                 }
 
                 // The result is the number of rows saved, not counting rows that were skipped.
-                return await Task.FromResult(farmList.Count);
+                return farmList.Count;
             }
             catch (Exception ex)
             {
@@ -325,7 +325,7 @@ namespace GALREVAN.Mussurana.Business
                 handler = new ExcelFileHandler(virtualFile, FileMode.Open);
                 handler.DefaultConfigureExcel();
                 handler.GetWorksheet(0);
-                return await Task.FromResult(handler.SaveMemoryStream());
+                return handler.SaveMemoryStream();
             }
             catch (Exception ex)
             {

@@ -82,15 +82,13 @@ namespace GALREVAN.Mussurana.Business.Statistics
 
             // Each count is the plain length of its list, with no deduplication. For example, 2
             // farms, 5 sites, 12 devices and 30 parameters give 2, 5, 12 and 30.
-            var result = new StatisticsCountAllModel
+            return new StatisticsCountAllModel
             {
                 FarmCount = farmList.Count(),
                 SiteCount = sites.Count(),
                 DeviceCount = devices.Count(),
                 ParamCount = parameters.Count(),
             };
-
-            return result;
         }
 
         /// <summary>
