@@ -28,7 +28,6 @@ namespace Syncfusion.XlsIO
         string Text { get; set; }
         IStyle CellStyle { set; }
         IRange[] Rows { get; }
-        bool IsBlank { get; }
     }
 
     public interface IWorksheet
@@ -134,8 +133,6 @@ namespace Syncfusion.XlsIO
             }
 
             public IRange[] Rows => _range.Rows().Select(x => (IRange)new Cells(_sheet, x.AsRange())).ToArray();
-
-            public bool IsBlank => _range.IsEmpty();
 
             private static XLAlignmentHorizontalValues ToHorizontal(CellAlignment alignment)
             {
